@@ -1,0 +1,11 @@
+using System;
+
+namespace Zalvenia.Teltatix.Data
+{
+    [Serializable]
+    internal class ZalveniaPluginTag
+    {
+        public string name;
+        public ZalveniaPluginBadge[] badges;
+    }
+}
