@@ -1,6 +1,6 @@
 using Zalvenia.Teltatix.Data;
 using Zalvenia.Teltatix.Manager;
-using Zalvenia.Teltatix.Semver;
+using Semver;
 using UnityEditor;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Zalvenia.Teltatix.Data;
-using Zalvenia.Teltatix.Exporter;
 using Zalvenia.Teltatix.Manager;
 using Zalvenia.Teltatix.Unity;
 using Zalvenia.Teltatix.View;
@@ -296,7 +295,7 @@ namespace Zalvenia.Teltatix {
                 if (string.IsNullOrEmpty(_selection.PluginVersion)) {
                     // With no version focused, the fold flag decides between folded and unfolded.
                     // Any version means that version is focused.
-                    context.PluginUIStatus = _selection.Fold ? PluginUIStatus.Fold : PluginUIStatus.Unfold;
+                    context.PluginUIStatus = _selection.Fold ? PluginUIStatus.Fold : PluginUIStatus.FocusUnfold;
                 }
                 else {
                     context.PluginUIStatus = PluginUIStatus.FocusVersion;

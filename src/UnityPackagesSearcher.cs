@@ -14,7 +14,7 @@ namespace Zalvenia.Teltatix {
         private readonly ILogger _logger = Log.Logger.Get<UnityPackagesSearcher>();
 
         public void Search(List<ZalveniaPluginLocal> result) {
-            string packageDir = SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.Package);
+            string packageDir = SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.UnityPackagesFolder);
             var pluginDirInfo = new DirectoryInfo(packageDir);
 
             // A missing package directory is not an error. It simply adds no plugins.

@@ -3,11 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using SyroTia;
 using Zalvenia.Teltatix.Data;
 using Zalvenia.Teltatix.Manager;
 using Zalvenia.Teltatix.Notice;
-using Zalvenia.Teltatix.Semver;
+using Semver;
 using Zalvenia.Teltatix.Tasks;
 using Zalvenia.Teltatix.View;
 using UnityEditor;
@@ -80,7 +79,7 @@ namespace Zalvenia.Teltatix
 
         public static void ApplyPermission(ZalveniaPluginVersion pluginVersion)
         {
-            AuthService.ApplyPermission(pluginVersion);
+            SyroTia.AuthService.ApplyPermission(pluginVersion);
             // Leaves the current GUI pass at once, because the permission request can change state
             // that the rest of this pass would draw.
             GUIUtility.ExitGUI();
@@ -263,7 +262,7 @@ namespace Zalvenia.Teltatix
         /// Reads a 0xRRGGBB integer. Example: 0xE0EAD9 gives r=224, g=234, b=217. Bits above 24 are
         /// ignored.
         /// </summary>
-        public static Color NumberToColor(int value, float a = 1.0f)
+        public static Color NumberToColor(this int value, float a = 1.0f)
         {
             int b = value & 0xFF;
             int g = (value >> 8) & 0xFF;
@@ -381,7 +380,7 @@ namespace Zalvenia.Teltatix
 
             try
             {
-                _sem = SemVersion.Parse(v, false);
+                _sem = SemVersion.Parse(v, SemVersionStyles.Any);
                 _kind = Kind.Sem;
                 return true;
             }
@@ -417,8 +416,8 @@ namespace Zalvenia.Teltatix
         /// </summary>
         static int Compare(SemVersion sem, Version ver)
         {
-            var semVersion = new SemVersion(ver.Major, ver.Minor, ver.Build, ver.Revision + "", "");
-            return sem.CompareTo(semVersion);
+            var semVersion = new SemVersion(ver.Major, ver.Minor, ver.Build, new[] {ver.Revision + ""}, new string[0]);
+            return sem.CompareSortOrderTo(semVersion);
         }
 
         public int CompareTo(VersionEx other)
@@ -427,7 +426,7 @@ namespace Zalvenia.Teltatix
             {
                 if (other._kind == Kind.Sem)
                 {
-                    return _sem.CompareTo(other._sem);
+                    return _sem.CompareSortOrderTo(other._sem);
                 }
                 else
                 {

@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
-using Zalvenia.LitJson;
+using System.Linq;
+using LitJson;
+using Zalvenia.Teltatix.Manager;
 
 namespace Zalvenia.Teltatix.Data
 {
@@ -19,6 +22,14 @@ namespace Zalvenia.Teltatix.Data
         public ZalveniaPluginTag[] tags;
         public int downloads;
         public ZalveniaPluginVersion[] versions;
+        public string contactUrl;
+
+        /// <summary>
+        /// Versions asked for at a time, in the list and in each further page.
+        /// </summary>
+        public const int PageLimit = 3;
+
+        private List<ZalveniaPluginVersionGroup> _grouping;
 
         public void Init()
         {
@@ -47,6 +58,106 @@ namespace Zalvenia.Teltatix.Data
         /// label. That fallback needs versions to be non-empty.
         /// </summary>
         public ZalveniaPluginVersion Recommend => FindVersion(PluginPrefs.RecommendVersionLabel) ?? versions[0];
+
+        public bool HasAttention => top;
+
+        public ZalveniaPluginState State
+        {
+            get
+            {
+                switch (approvalState)
+                {
+                    case ApprovalState.ACCEPTED:
+                        return ZalveniaPluginState.Normal;
+                    case ApprovalState.REJECTED:
+                        return ZalveniaPluginState.Rejected;
+                    default:
+                        return ZalveniaPluginState.Waiting;
+                }
+            }
+        }
+
+        public string StateDescription => State == ZalveniaPluginState.Rejected ? "Rejected" : "Waiting for approval";
+
+        /// <summary>
+        /// One group per tag in the order the tags first appear, built once and kept, so pages
+        /// loaded later stay in it. The server lists versions newest first; a group holds them
+        /// oldest first.
+        /// </summary>
+        public List<ZalveniaPluginVersionGroup> Grouping
+        {
+            get
+            {
+                if (_grouping != null) return _grouping;
+                _grouping = new List<ZalveniaPluginVersionGroup>();
+                foreach (var v in versions ?? new ZalveniaPluginVersion[0])
+                {
+                    var group = _grouping.Find(g => g.Tag == v.tag);
+                    if (group == null)
+                    {
+                        var tag = tags?.FirstOrDefault(t => t.name == v.tag);
+                        group = new ZalveniaPluginVersionGroup
+                        {
+                            Tag = v.tag,
+                            Badges = tag?.badges ?? new ZalveniaPluginBadge[0],
+                            Total = tag?.total ?? 0,
+                        };
+                        _grouping.Add(group);
+                    }
+
+                    group.Versions.Insert(0, v);
+                }
+
+                return _grouping;
+            }
+        }
+
+        [Serializable]
+        private class VersionListParams
+        {
+            public string name;
+            public string tag;
+            public int offset;
+            public int pageLimit;
+        }
+
+        [Serializable]
+        private class VersionPage
+        {
+            public ZalveniaPluginVersion[] list;
+        }
+
+        /// <summary>
+        /// Loads the next page of older versions of the tag. Does nothing while a page loads or
+        /// after the last page.
+        /// </summary>
+        public void GetMoreVersion(string tag)
+        {
+            var group = Grouping.Find(g => g.Tag == tag);
+            if (group == null || group.IsLoading || group.IsLastPage) return;
+            group.IsLoading = true;
+            Promise.Wrap(GetMoreVersionImpl(group)).Final(() => group.IsLoading = false).StartPromise(this);
+        }
+
+        private IEnumerator GetMoreVersionImpl(ZalveniaPluginVersionGroup group)
+        {
+            var body = JsonMapper.ToJson(new VersionListParams
+            {
+                name = name, tag = group.Tag, offset = group.Versions.Count, pageLimit = PageLimit,
+            });
+            var reqPromise = SyroTia.RequestManager.PostWithToken(SyroTia.GetAPI("version_list"), body);
+            yield return reqPromise;
+            var req = reqPromise.Value;
+            if (req.IsError) yield break;
+            var page = req.Json<VersionPage>();
+            foreach (var v in page.list)
+            {
+                v.parent = this;
+                group.Versions.Insert(0, v);
+            }
+
+            versions = versions.Concat(page.list).ToArray();
+        }
 
         /// <summary>
         /// Only an approval state of accepted counts as available.
@@ -84,9 +195,42 @@ namespace Zalvenia.Teltatix.Data
         public string _package;
         public string tools;
 
+        public string name;
+        public string tag;
+        public PermissionVisibility visibility;
+
         public string DisplayName => parent.displayName;
 
-        [JsonIgnore]
+        private CompatVersionRange _compatVersionRange;
+
+        /// <summary>
+        /// Read from unity as "from~to"; empty means any version, and a lone version is both ends.
+        /// </summary>
+        public CompatVersionRange CompatVersionRange
+        {
+            get
+            {
+                if (_compatVersionRange != null) return _compatVersionRange;
+                var ends = (string.IsNullOrEmpty(unity) ? "*~*" : unity).Split('~');
+                return _compatVersionRange = new CompatVersionRange(ends[0], ends.Length > 1 ? ends[1] : ends[0]);
+            }
+        }
+
+        /// <summary>
+        /// True when the running editor's Unity version is in the version's range.
+        /// </summary>
+        public bool Available => CompatVersionRange.CompatibleWithUnityVersion();
+
+        public LoadStatusHandler<ZalveniaPluginPackageData> LoadPackageData(bool reload = false)
+        {
+            return SyroTia.PackageDataManager.GetPackageDataLoader(name, this).LoadPackageData(reload);
+        }
+
+        /// <summary>
+        /// Null until LoadPackageData has finished.
+        /// </summary>
+        public ZalveniaPluginPackageData PackageData => SyroTia.PackageDataManager.GetPackageData(name, this);
+
         private Dictionary<string, CompatVersionRange[]> _parsedTools;
 
         private bool _triedParsedTools;
@@ -139,5 +283,26 @@ namespace Zalvenia.Teltatix.Data
         {
             return $"{version}, {unity}";
         }
+    }
+}
+
+namespace Zalvenia.Teltatix.Data
+{
+    /// <summary>
+    /// The versions of one tag, oldest first, as far as they are loaded.
+    /// </summary>
+    internal class ZalveniaPluginVersionGroup
+    {
+        public string Tag;
+        public ZalveniaPluginBadge[] Badges;
+        public readonly List<ZalveniaPluginVersion> Versions = new List<ZalveniaPluginVersion>();
+
+        /// <summary>
+        /// How many versions of the tag the server has.
+        /// </summary>
+        public int Total;
+
+        public bool IsLoading;
+        public bool IsLastPage => Versions.Count >= Total;
     }
 }

@@ -58,9 +58,9 @@ namespace Zalvenia.Teltatix.Data
             {
                 switch (State)
                 {
-                    case PluginState.Install:
-                    case PluginState.Uninstall:
-                    case PluginState.Download:
+                    case PluginState.Installing:
+                    case PluginState.Uninstalling:
+                    case PluginState.Downloading:
                         return true;
                 }
 
@@ -139,12 +139,12 @@ namespace Zalvenia.Teltatix.Data
         {
             get
             {
-                if (Name == SyroTia.SyroTia.PACKAGE_NAME) return false;
+                if (Name == SyroTia.PACKAGE_NAME) return false;
                 return !Local.HasBeDependency;
             }
         }
 
-        public Texture2D Icon => SyroTia.SyroTia.IconManager.GetIcon(Name);
+        public Texture2D Icon => SyroTia.IconManager.GetIcon(Name);
 
 
         public void Download(string version, ITaskContext context)
@@ -163,7 +163,7 @@ namespace Zalvenia.Teltatix.Data
             if (v == null) yield break;
             LoadStatusHandler<ZalveniaPluginPackageData> handler = v.LoadPackageData(false);
             yield return handler.Wait();
-            if (SyroTia.SyroTia.PluginManager.InstallDependencies(context, v.PackageData.Dependencies,
+            if (SyroTia.PluginManager.InstallDependencies(context, v.PackageData.Dependencies,
                 handler.Result, v.PackageData.UpmDependencies))
                 RunTask(new DownloadTask(this, v), context);
         }

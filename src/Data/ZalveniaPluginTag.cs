@@ -7,5 +7,6 @@ namespace Zalvenia.Teltatix.Data
     {
         public string name;
         public ZalveniaPluginBadge[] badges;
+        public int total;
     }
 }

@@ -6,8 +6,8 @@ using Zalvenia.Teltatix.View;
 using System.Collections;
 using System.IO;
 using System.Text;
-using Zalvenia.External.Net;
-using Zalvenia.LitJson;
+using System.Net;
+using LitJson;
 using UnityEditor;
 using UnityEngine;
 

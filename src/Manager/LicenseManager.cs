@@ -5,7 +5,7 @@ using System.Text;
 using Zalvenia.Teltatix.Log;
 using Zalvenia.Teltatix.Util;
 using Zalvenia.Teltatix.View;
-using Zalvenia.LitJson;
+using LitJson;
 using UnityEditor;
 
 namespace Zalvenia.Teltatix.Manager
@@ -107,7 +107,7 @@ namespace Zalvenia.Teltatix.Manager
         {
             get
             {
-                var pluginsPath = SyroTia.PluginManager.GetDirectory(DirectoryType.Plugins);
+                var pluginsPath = SyroTia.PluginManager.GetDirectory(DirectoryType.AssetsBasedFolder);
                 return System.IO.Path.Combine(pluginsPath, "teltatix.txt");
             }
         }

@@ -24,8 +24,8 @@ namespace Zalvenia.Teltatix.Manager
             if (loader == null)
             {
                 // The package URL is fixed when the loader is created. A later version object with
-                // the same version but a different packageUrl reuses the old URL.
-                var l = new RemotePackageDataLoader() {PackageUrl = version.packageUrl, Version = version.version};
+                // the same version but a different _package reuses the old URL.
+                var l = new RemotePackageDataLoader() {PackageUrl = version._package, Version = version.version};
                 loaders.Add(l);
                 loader = l;
             }

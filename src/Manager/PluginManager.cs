@@ -7,7 +7,7 @@ using Zalvenia.Teltatix.Data;
 using Zalvenia.Teltatix.Log;
 using Zalvenia.Teltatix.Tasks;
 using Zalvenia.Teltatix.Tea;
-using Zalvenia.LitJson;
+using LitJson;
 using UnityEditor;
 using UnityEditor.PackageManager;
 using UnityEditor.PackageManager.Requests;
@@ -393,6 +393,7 @@ namespace Zalvenia.Teltatix.Manager
                 }
 
                 newPlugins[packageRemote.name] = plugin;
+                SyroTia.IconManager.LoadIcon(packageRemote.name, packageRemote.logo);
             }
 
             // Installed packages the server no longer lists are kept with their remote data

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Zalvenia.Teltatix.Data;
-using Zalvenia.LitJson;
+using LitJson;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -17,6 +17,11 @@ namespace Zalvenia.Teltatix.Manager
         /// Reads from disk again whenever the watcher has cleared the cache.
         /// </summary>
         public static InstallData InstallData => LoadInstallData();
+
+        /// <summary>
+        /// The version label that every plugin recommends when it lists that version.
+        /// </summary>
+        public static string RecommendVersionLabel => InstallData.recommendVersionLabel;
 
         public static void AddNewInstall(string name)
         {

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using Zalvenia.Teltatix.Log;
-using Zalvenia.LitJson;
+using LitJson;
 using UnityEngine.Networking;
 
 namespace Zalvenia.Teltatix.Manager

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using Zalvenia.Teltatix.SyroTia;
 using Zalvenia.Teltatix.Data;
 using UnityEngine;
 
@@ -44,7 +43,7 @@ namespace Zalvenia.Teltatix.Manager
         /// </summary>
         private static bool RunImpl(string tool, ScriptEvent se)
         {
-            var pluginData = PluginManager.FindPlugin(tool);
+            var pluginData = SyroTia.PluginManager.FindPlugin(tool);
             if (pluginData == null || pluginData.LocalPackageData == null) return false;
             var str = GetScript(se, pluginData.LocalPackageData);
             if (str == null) return false;

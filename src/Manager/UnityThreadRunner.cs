@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zalvenia.Teltatix.Core;
 using Zalvenia.Teltatix.Log;
 
 namespace Zalvenia.Teltatix.Manager

@@ -21,7 +21,7 @@ namespace Zalvenia.Teltatix.Tasks
       _version = version;
       _plugin = plugin;
       _dependencies = dependencies;
-      _path = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.Download), string.Format("{0}-{1}.zip", _plugin.Name, _version.version));
+      _path = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.TempFolder), string.Format("{0}-{1}.zip", _plugin.Name, _version.version));
     }
 
     public override void Run(ITaskContext context)

@@ -3,8 +3,8 @@ using System.Collections;
 using System.IO;
 using Zalvenia.Teltatix.Data;
 using Zalvenia.Teltatix.Log;
-using Zalvenia.ICSharpCode.SharpZipLib.Core;
-using Zalvenia.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Zip;
 using UnityEditor;
 using UnityEditor.PackageManager;
 using UnityEngine;
@@ -73,7 +73,7 @@ namespace Zalvenia.Teltatix.Tasks
     private IEnumerator InstallImpl(String zipPath, IValueSetter<ZalveniaPluginLocal> vs)
     {
       _zipPath = zipPath;
-      var targetDirPath = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.Download), _name);
+      var targetDirPath = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.TempFolder), _name);
       if (Directory.Exists(targetDirPath)) Directory.Delete(targetDirPath, true);
       var unpackedDir = Directory.CreateDirectory(targetDirPath);
       Unzip(unpackedDir);
@@ -198,9 +198,9 @@ namespace Zalvenia.Teltatix.Tasks
       }
       else
       {
-        var teltatixPath = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.Teltatix), _name);
+        var teltatixPath = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.AssetsBasedFolder), _name);
         var basePath = Path.Combine(Application.dataPath, string.Format("{0}/{1}", "QuameRel", _name));
-        var upmPath = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.Upm), _name);
+        var upmPath = Path.Combine(SyroTia.PluginManager.GetDirectory(Manager.DirectoryType.UnityPackagesFolder), _name);
         path = path.
           Replace("${teltatix_root}", teltatixPath).
           Replace("${base_root}", basePath).

@@ -59,7 +59,7 @@ namespace Zalvenia.Teltatix.Tea
       return new TeaForPlugin(_sdk, id);
     }
 
-    public void CollectInstall(string id, InstallType type, string version, bool success)
+    public void CollectInstall(string id, InstallType type, string version, bool success = true)
     {
       string installType = "unknown";
       switch (type)

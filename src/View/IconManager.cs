@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using SyroTia;
 using Zalvenia.Teltatix.Manager;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -14,7 +13,7 @@ namespace Zalvenia.Teltatix.View
         /// <summary>
         /// Icons are cached on disk as "&lt;SaveName&gt;_icon.jpg" in this folder.
         /// </summary>
-        private static readonly string IconPath = $"{PluginManager.GetDirectory(DirectoryType.Temp)}/Icon";
+        private static readonly string IconPath = $"{SyroTia.PluginManager.GetDirectory(DirectoryType.TempFolder)}/Icon";
         public IconManager.OnIconUpdateHandler OnLoaderUpdate;
         public string SaveName { set; get; }
         bool _isDownloading;

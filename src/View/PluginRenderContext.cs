@@ -29,6 +29,12 @@ namespace Zalvenia.Teltatix.View
         /// </summary>
         private readonly List<Line> _lines = new List<Line>();
 
+        private struct Line
+        {
+            public Rect Rect;
+            public Color Color;
+        }
+
         private void DawLine(float y, bool immediately, Color color)
         {
             var rect = new Rect

@@ -1,4 +1,3 @@
-using SyroTia;
 using UnityEditor;
 using UnityEngine;
 
@@ -19,7 +18,7 @@ namespace Zalvenia.Teltatix.View
             rect.height = 300;
             position = rect;
             titleContent = new GUIContent("TELTATIX License");
-            _data = LicenseManager.Data;
+            _data = SyroTia.LicenseManager.Data;
         }
 
         private void OnGUI()
@@ -40,7 +39,7 @@ namespace Zalvenia.Teltatix.View
                     {
                         // Save writes whatever the text area holds, including empty text; Abort
                         // discards edits.
-                        LicenseManager.Save(_data);
+                        SyroTia.LicenseManager.Save(_data);
                         Close();
                     }
                     if (GUILayout.Button("Abort", GUILayout.Height(40),GUILayout.MinWidth(100)))
