@@ -127,7 +127,7 @@ namespace Zalvenia.Teltatix
 
             var assetData = ResourceData.GetRes(fileName);
             byte[] array2 = System.Convert.FromBase64String(assetData);
-            Texture2D tex2D = new Texture2D(32, 32);
+            Texture2D tex2D = new Texture2D(32, 32) {name = fileName};
             tex2D.LoadImage(array2);
             Textures.Add(fileName, tex2D);
             return tex2D;

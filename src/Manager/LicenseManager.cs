@@ -62,6 +62,7 @@ namespace Zalvenia.Teltatix.Manager
             _logger.Info("Save license data");
             try
             {
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
                 using (var fs = new FileStream(Path, FileMode.Create, FileAccess.Write))
                 {
                     var bytes = Encoding.UTF8.GetBytes(data);

@@ -80,7 +80,7 @@ namespace UnityEngine
         public Vector2 CalcSize(GUIContent content)
         {
             var hasText = !string.IsNullOrEmpty(content.text);
-            var w = hasText ? content.text.Length * 7 + 8 : content.image != null ? 16 : 0;
+            var w = hasText ? content.text.Length * 7 + 8 : 16;
             var h = hasText ? Math.Max(18, fontSize + 6) : 16;
             return new Vector2(fixedWidth > 0 ? fixedWidth : w, fixedHeight > 0 ? fixedHeight : h);
         }

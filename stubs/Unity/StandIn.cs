@@ -71,8 +71,20 @@ namespace UnityStandIn
             if (Focused == null && Windows.Count > 0) Focused = Windows[Windows.Count - 1];
         }
 
-        /// <summary>One tick of the editor loop.</summary>
-        public static void Tick() => EditorApplication.update?.Invoke();
+        /// <summary>Windows to be drawn on the next tick.</summary>
+        public static readonly HashSet<EditorWindow> Dirty = new HashSet<EditorWindow>();
+
+        /// <summary>One tick of the editor loop: the update handlers, then the windows asking for a repaint.</summary>
+        public static void Tick()
+        {
+            EditorApplication.update?.Invoke();
+            var dirty = new List<EditorWindow>(Dirty);
+            Dirty.Clear();
+            foreach (var window in dirty)
+            {
+                if (window == SceneView || Windows.Contains(window)) Draw(window, EventType.Repaint);
+            }
+        }
 
         /// <summary>
         /// Draws a window for one event, after the Layout pass that Unity runs before it, and

@@ -38,15 +38,14 @@ namespace UnityEditor
         {
             if (!UnityStandIn.Editor.Windows.Contains(this)) UnityStandIn.Editor.Windows.Add(this);
             Focus();
+            Repaint();
         }
 
         public void Focus() => UnityStandIn.Editor.Focus(this);
         public void Close() => UnityStandIn.Editor.Close(this);
 
-        /// <summary>Asks for a redraw; the text editor draws a window when it is shown.</summary>
-        public void Repaint()
-        {
-        }
+        /// <summary>The editor loop draws the window on its next tick.</summary>
+        public void Repaint() => UnityStandIn.Editor.Dirty.Add(this);
     }
 
     public class SceneView : EditorWindow
@@ -62,10 +61,7 @@ namespace UnityEditor
             onSceneGUIDelegate?.Invoke(this);
         }
 
-        /// <summary>The scene view is drawn when it is shown.</summary>
-        public static void RepaintAll()
-        {
-        }
+        public static void RepaintAll() => UnityStandIn.Editor.SceneView.Repaint();
     }
 
     public enum MouseCursor

@@ -25,12 +25,15 @@ namespace UnityEngine
         public static string identifier => "com.DefaultCompany." + new DirectoryInfo(Directory.GetCurrentDirectory()).Name;
         public static string unityVersion => "2021.3.16f1";
 
-        /// <summary>Plays the browser: prints the address and, for http(s), sends a GET to it.</summary>
+        /// <summary>
+        /// Plays the browser: prints the address and sends a GET to it when it is on this machine,
+        /// the only network there is here.
+        /// </summary>
         public static void OpenURL(string url)
         {
             Console.WriteLine($"OpenURL: {url}");
-            if (url.StartsWith("http://") || url.StartsWith("https://"))
-                Browser.GetAsync(url).ContinueWith(t => t.Exception?.Handle(e => true));
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme.StartsWith("http") && uri.IsLoopback)
+                Browser.GetAsync(uri).ContinueWith(t => t.Exception?.Handle(e => true));
         }
     }
 

@@ -1,0 +1,1 @@
+// Audio Tools 1.0.0

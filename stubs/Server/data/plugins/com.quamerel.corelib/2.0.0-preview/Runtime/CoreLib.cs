@@ -1,0 +1,1 @@
+// Core Lib 2.0.0-preview
