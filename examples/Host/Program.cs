@@ -141,8 +141,9 @@ string Arg(string name)
 }
 
 /// <summary>The shell's side: services registered by the Core, events, windows and its build.</summary>
-class Shell : IShellManager, IEventDispatcher, IShellWindowManager
+public class Shell : IShellManager, IEventDispatcher, IShellWindowManager
 {
+    public readonly List<(string Name, object Data)> Events = new List<(string, object)>();
     private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
     private readonly ICore _core;
 
@@ -157,7 +158,11 @@ class Shell : IShellManager, IEventDispatcher, IShellWindowManager
     public IEventDispatcher EventDispatcher => this;
     public BuildInfo BuildInfo { get; } = new BuildInfo {Version = "1.0.0", Branch = "main", Commit = "example-host", Date = "2026-12-14"};
 
-    public void Dispatch(string name, object data) => Console.WriteLine($"[Shell] event {name}: {data ?? "null"}");
+    public void Dispatch(string name, object data)
+    {
+        Events.Add((name, data));
+        Console.WriteLine($"[Shell] event {name}: {data ?? "null"}");
+    }
 
     public IShellWindow GetWindow(string id) => Editor.Windows.OfType<ShellWindow>().FirstOrDefault(w => id == null || w.Id == id);
 
@@ -170,7 +175,7 @@ class Shell : IShellManager, IEventDispatcher, IShellWindowManager
 }
 
 /// <summary>The shell's window: forwards its events to the Core's drawer once attached.</summary>
-class ShellWindow : EditorWindow, IShellWindow
+public class ShellWindow : EditorWindow, IShellWindow
 {
     public string Id { get; } = "main";
     public IWindowDrawer Drawer { get; private set; }
