@@ -177,6 +177,49 @@ namespace Tests
             Assert.Equal("http://h:8080/tool_list?token=t", modify.Invoke(null, new object[] {"http://h:8080/tool_list#f", "token", "t"}));
         }
 
+        private static object Invoke(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+
+        [Fact]
+        public void InstallLocationsAndPathsFollowThePackage()
+        {
+            World.Start();
+            var installer = new PackageInstaller("com.a.b");
+            string To(string teltatix) => ((TeltatixData.InstallItem[]) Invoke(installer, "PrepareInstall",
+                ZalveniaPluginPackageData.FromJson($"{{\"name\":\"com.a.b\"{teltatix}}}"))).Single().to;
+            Assert.Equal("${teltatix_root}", To(""));
+            Assert.Equal("${teltatix_root}", To(",\"teltatix\":{\"installLocation\":\"elsewhere\"}"));
+            Assert.Equal("${base_root}", To(",\"teltatix\":{\"installLocation\":\" base \"}"));
+            Assert.Equal("${upm_root}", To(",\"teltatix\":{\"installLocation\":\"upm\",\"install\":[{\"path\":\"./\",\"to\":\"./B\"}]}"));
+            Assert.Equal("./Editor/B", To(",\"teltatix\":{\"install\":[{\"path\":\"./Editor\",\"to\":\"./Editor/B\"}]}"));
+
+            string Full(string path) => Path.GetFullPath((string) Invoke(installer, "ConvertPath", path));
+            Assert.Equal(Path.GetFullPath("Assets/Plugins/QuameRel/com.a.b"), Full("${teltatix_root}"));
+            Assert.Equal(Path.GetFullPath("Assets/QuameRel/com.a.b"), Full("${base_root}"));
+            Assert.Equal(Path.GetFullPath("Packages/com.a.b"), Full("${upm_root}"));
+            Assert.Equal(Path.GetFullPath("Assets/Editor/B"), Full("./Editor/B"));
+        }
+
+        [Fact]
+        public void ZipEntriesOutsideTheTargetAreSkipped()
+        {
+            World.Start();
+            var zip = Path.GetFullPath("Library/outside.zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("ok/");
+                foreach (var name in new[] {"ok/a.txt", "../outside.txt"})
+                    using (var writer = new StreamWriter(archive.CreateEntry(name).Open())) writer.Write(name);
+            }
+
+            var target = Directory.CreateDirectory("Library/unpacked");
+            var installer = new PackageInstaller("com.a.b");
+            typeof(PackageInstaller).GetField("_zipPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(installer, zip);
+            Invoke(installer, "Unzip", target);
+            Assert.Equal("ok/a.txt", File.ReadAllText("Library/unpacked/ok/a.txt"));
+            Assert.False(File.Exists("Library/outside.txt"));
+        }
+
         [Fact]
         public void SplitContentSeparatesTextAndLinks()
         {

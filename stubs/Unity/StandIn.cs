@@ -88,7 +88,7 @@ namespace UnityStandIn
 
         /// <summary>
         /// Draws a window for one event, after the Layout pass that Unity runs before it, and
-        /// returns the controls of the last pass. ExitGUIException ends a pass, as in Unity.
+        /// returns the controls of the last pass. An exception ends a pass, as in Unity.
         /// </summary>
         public static List<Control> Draw(EditorWindow window, EventType type, Vector2 mouse = default)
         {
@@ -105,6 +105,11 @@ namespace UnityStandIn
                 }
                 catch (ExitGUIException)
                 {
+                }
+                catch (Exception e)
+                {
+                    // Unity logs what OnGUI throws and goes on drawing.
+                    Debug.LogException(e);
                 }
             }
 
