@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 port=${PORT:-5080}
-dotnet build -nologo -v q >&2
+dotnet build -nologo -v q -clp:ErrorsOnly >&2
 dotnet stubs/Server/bin/Debug/net10.0/TeltatixServer.dll --urls "http://127.0.0.1:$port" --data stubs/Server/data ${SERVER_ARGS:-} &
 server=$!
 trap 'kill $server' EXIT

@@ -37,7 +37,7 @@ namespace Tests
             Directory.SetCurrentDirectory(Project);
             Editor.PrefsFile = Path.Combine(Project, "prefs.json");
             Editor.ReadLine = () => Answers.Count > 0 ? Answers.Dequeue() : null;
-            ServerUrl = StartServer("--token-life", "2");
+            ServerUrl = StartServer("--token-life", "2", "--state", Path.Combine(Project, "server-tokens.json"));
             WritePackage("Packages/com.quamerel.teltatix", File.ReadAllText(Path.Combine(Root, "src", "package.json")));
             File.WriteAllText("Library/QuameRel-TELTATIX/install.json", $"{{\"IsDevMode\":true,\"serverUrl\":\"{ServerUrl}\"}}");
             Shell = new Shell(Core);

@@ -32,7 +32,8 @@ namespace Zalvenia.Teltatix.Manager {
     /// <summary>
     /// Editor coroutines driven by Update, which SyroTia calls from EditorApplication.update. A
     /// step may yield null (next tick), an IEnumerator (run nested), an IPromise (started if
-    /// needed and awaited; its failure fails the awaiting one too) or a WaitForSeconds.
+    /// needed and awaited; its failure fails the awaiting one instead) or a WaitForSeconds. A
+    /// failure goes to Catch, else to the log.
     /// </summary>
     public class Promise : IPromise {
         private static readonly List<Promise> Running = new List<Promise>();
@@ -47,6 +48,7 @@ namespace Zalvenia.Teltatix.Manager {
         private double _waitUntil;
         private object _owner;
         private bool _started;
+        private bool _awaited;
 
         public bool IsDone { get; private set; }
         public Exception Error { get; private set; }
@@ -135,6 +137,7 @@ namespace Zalvenia.Teltatix.Manager {
                         _stack.Push(nested);
                         break;
                     case IPromise promise:
+                        if (promise is Promise awaited) awaited._awaited = true;
                         _waitPromise = promise.StartPromise(_owner);
                         break;
                     case WaitForSeconds wait:
@@ -151,7 +154,7 @@ namespace Zalvenia.Teltatix.Manager {
             Error = error;
             try {
                 if (error != null && _onError != null) _onError(error);
-                else if (error != null) Logger.Exception(new Exception($"Coroutine of {_owner} failed: {error.Message}", error));
+                else if (error != null && !_awaited) Logger.Exception(new Exception($"Coroutine of {_owner} failed: {error.Message}", error));
                 _onFinal?.Invoke();
             }
             catch (Exception e) {

@@ -3,7 +3,7 @@
 // files, zips and logos, notices, and permission requests, which it keeps to be read at
 // /permissions. Sign-in is a stand-in too: /login signs in the user it was started with (--user)
 // and posts that user's tokens to the Core's local listener; tokens live --token-life seconds.
-// The licence stand-in always refuses.
+// Issued tokens are kept in a file (--state). The licence stand-in always refuses.
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Text;
@@ -16,8 +16,11 @@ var app = builder.Build();
 var data = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(app.Environment.ContentRootPath, "data"));
 var user = app.Configuration["user"] ?? "dev";
 var tokenLife = int.Parse(app.Configuration["token-life"] ?? "3600");
-var accessTokens = new Dictionary<string, DateTime>();
-var refreshTokens = new HashSet<string>();
+// Issued tokens outlive a restart, as a real server's do.
+var stateFile = app.Configuration["state"] ?? Path.Combine(Path.GetTempPath(), "teltatix-server-tokens.json");
+var state = File.Exists(stateFile) ? JsonSerializer.Deserialize<Tokens>(File.ReadAllText(stateFile)) : new Tokens();
+var accessTokens = state.Access;
+var refreshTokens = state.Refresh;
 var permissions = new JsonArray();
 var callback = new HttpClient();
 
@@ -47,6 +50,7 @@ JsonObject NewTokens()
     {
         accessTokens[access] = DateTime.Now.AddSeconds(tokenLife);
         refreshTokens.Add(refresh);
+        File.WriteAllText(stateFile, JsonSerializer.Serialize(state));
     }
 
     return new JsonObject {["access_token"] = access, ["refresh_token"] = refresh, ["expires_in"] = tokenLife, ["name"] = user};
@@ -188,3 +192,9 @@ app.MapPost("/notice_list", (HttpRequest r) =>
 });
 
 app.Run();
+
+class Tokens
+{
+    public Dictionary<string, DateTime> Access { get; set; } = new Dictionary<string, DateTime>();
+    public HashSet<string> Refresh { get; set; } = new HashSet<string>();
+}

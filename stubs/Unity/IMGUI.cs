@@ -20,7 +20,16 @@ namespace UnityEngine
     {
         public static Event current { get; internal set; } = new Event();
         public EventType type { get; set; } = EventType.Layout;
-        public Vector2 mousePosition { get; set; }
+
+        /// <summary>In window coordinates.</summary>
+        internal Vector2 WindowMouse;
+
+        /// <summary>Relative to the current area, as rects are.</summary>
+        public Vector2 mousePosition
+        {
+            get => new Vector2(WindowMouse.x - Layout.Origin.x, WindowMouse.y - Layout.Origin.y);
+            set => WindowMouse = new Vector2(value.x + Layout.Origin.x, value.y + Layout.Origin.y);
+        }
     }
 
     public enum FontStyle
@@ -124,7 +133,8 @@ namespace UnityEngine
 
     /// <summary>
     /// The layout: vertical groups stack, horizontal groups run left to right, a group's rect is
-    /// the union of its children. Rects are in window coordinates; an area moves its own origin.
+    /// the union of its children. It works in window coordinates; the rects that callers get and
+    /// give are relative to the current area, as in Unity.
     /// </summary>
     internal static class Layout
     {
@@ -134,6 +144,7 @@ namespace UnityEngine
             public float X, Y, CurX, CurY, MaxX, MaxY;
             public GUILayoutOption[] Options;
             public Vector2 OuterOrigin;
+            public Rect? OuterClip;
         }
 
         private static readonly Stack<Group> Groups = new Stack<Group>();
@@ -141,11 +152,15 @@ namespace UnityEngine
         internal static Rect Last;
         internal static Vector2 Origin;
 
+        /// <summary>The innermost area: nothing outside it takes a click.</summary>
+        internal static Rect? Clip;
+
         internal static void BeginPass(float width)
         {
             Groups.Clear();
             Controls.Clear();
             Origin = Vector2.zero;
+            Clip = null;
             Groups.Push(new Group());
         }
 
@@ -199,21 +214,26 @@ namespace UnityEngine
         {
             var x = Origin.x + rect.x;
             var y = Origin.y + rect.y;
-            Groups.Push(new Group {Area = true, X = x, Y = y, CurX = x, CurY = y, MaxX = x, MaxY = y, OuterOrigin = Origin});
+            Groups.Push(new Group {Area = true, X = x, Y = y, CurX = x, CurY = y, MaxX = x, MaxY = y, OuterOrigin = Origin, OuterClip = Clip});
             Origin = new Vector2(x, y);
+            Clip = new Rect(x, y, rect.width, rect.height);
         }
 
         internal static void End()
         {
             var g = Groups.Pop();
             var r = Apply(new Rect(g.X, g.Y, g.MaxX - g.X, g.MaxY - g.Y), g.Options);
-            if (g.Area) Origin = g.OuterOrigin;
+            if (g.Area)
+            {
+                Origin = g.OuterOrigin;
+                Clip = g.OuterClip;
+            }
             else Advance(Groups.Peek(), r);
             Last = r;
         }
 
-        /// <summary>A rect given to GUI.* is relative to the current area.</summary>
         internal static Rect Absolute(Rect r) => new Rect(r.x + Origin.x, r.y + Origin.y, r.width, r.height);
+        internal static Rect Relative(Rect r) => new Rect(r.x - Origin.x, r.y - Origin.y, r.width, r.height);
 
         internal static string TextOf(GUIContent content, GUIStyle style) =>
             !string.IsNullOrEmpty(content.text) ? content.text
@@ -227,7 +247,8 @@ namespace UnityEngine
         internal static bool Hit(Rect rect)
         {
             var e = Event.current;
-            if (e.type != EventType.MouseDown || !GUI.enabled || !rect.Contains(e.mousePosition)) return false;
+            if (e.type != EventType.MouseDown || !GUI.enabled || !rect.Contains(e.WindowMouse)) return false;
+            if (Clip.HasValue && !Clip.Value.Contains(e.WindowMouse)) return false;
             e.type = EventType.Used;
             return true;
         }
@@ -256,10 +277,10 @@ namespace UnityEngine
 
     public static class GUILayoutUtility
     {
-        public static Rect GetLastRect() => Layout.Last;
+        public static Rect GetLastRect() => Layout.Relative(Layout.Last);
 
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
-            Layout.Next(style.CalcSize(content), options);
+            Layout.Relative(Layout.Next(style.CalcSize(content), options));
     }
 
     public static class GUILayout

@@ -95,7 +95,7 @@ namespace UnityStandIn
             if (type == EventType.MouseDown) Focus(window);
             foreach (var pass in new[] {EventType.Layout, type})
             {
-                Event.current = new Event {type = pass, mousePosition = mouse};
+                Event.current = new Event {type = pass, WindowMouse = mouse};
                 GUI.enabled = true;
                 Layout.BeginPass(window.position.width);
                 try
