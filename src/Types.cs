@@ -158,22 +158,20 @@ namespace Zalvenia.Teltatix {
 
         private static string NullIfEmpty(string value) => string.IsNullOrEmpty(value) ? null : value;
 
+        private static void Store(ref string field, string key, string value) {
+            if (field == value) return;
+            field = value;
+            EditorPrefs.SetString(Key + key, value ?? "");
+        }
+
         public string PluginName {
             get => _pluginName;
-            set {
-                if (_pluginName == value) return;
-                _pluginName = value;
-                EditorPrefs.SetString(Key + "name", value ?? "");
-            }
+            set => Store(ref _pluginName, "name", value);
         }
 
         public string PluginVersion {
             get => _pluginVersion;
-            set {
-                if (_pluginVersion == value) return;
-                _pluginVersion = value;
-                EditorPrefs.SetString(Key + "version", value ?? "");
-            }
+            set => Store(ref _pluginVersion, "version", value);
         }
 
         public bool Fold {
