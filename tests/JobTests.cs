@@ -15,6 +15,7 @@ using Zalvenia.Teltatix.Manager;
 using Zalvenia.Teltatix.Tasks;
 using Zalvenia.Teltatix.Tea;
 using Zalvenia.Teltatix.View;
+using UnityStandIn;
 using Editor = UnityStandIn.Editor;
 
 namespace Tests

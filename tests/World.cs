@@ -11,6 +11,7 @@ using UnityEngine;
 using Xunit;
 using Zalvenia.Teltatix;
 using Zalvenia.Teltatix.Data;
+using UnityStandIn;
 using Editor = UnityStandIn.Editor;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

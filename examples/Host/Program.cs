@@ -13,6 +13,7 @@ using Semver;
 using UnityEditor;
 using UnityEngine;
 using Zalvenia.Teltatix;
+using UnityStandIn;
 using Editor = UnityStandIn.Editor;
 
 var project = Path.GetFullPath(Arg("--project") ?? "Project");

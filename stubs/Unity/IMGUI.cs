@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UnityStandIn;
 
 namespace UnityEngine
 {
@@ -119,16 +120,6 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static void ExitGUI() => throw new ExitGUIException();
-    }
-
-    /// <summary>One control as drawn: what the text stand-in shows of a window.</summary>
-    public class Control
-    {
-        public string Kind;
-        public string Text;
-        public Rect Rect;
-        public bool Enabled;
-        public override string ToString() => $"[{Kind}] {Text} {Rect}{(Enabled ? "" : " (disabled)")}";
     }
 
     /// <summary>
@@ -359,5 +350,18 @@ namespace UnityEngine
 
             protected override void CloseScope() => Layout.End();
         }
+    }
+}
+
+namespace UnityStandIn
+{
+    /// <summary>One control as drawn: what the text editor shows of a window.</summary>
+    public class Control
+    {
+        public string Kind;
+        public string Text;
+        public UnityEngine.Rect Rect;
+        public bool Enabled;
+        public override string ToString() => $"[{Kind}] {Text} {Rect}{(Enabled ? "" : " (disabled)")}";
     }
 }

@@ -18,7 +18,7 @@ namespace UnityEditor
     {
         public Rect position { get; set; } = new Rect(0, 0, 1000, 600);
         public GUIContent titleContent { get; set; } = new GUIContent();
-        public bool docked => false;
+        internal bool docked => false;
 
         /// <summary>Creates the window of that type or reuses the open one, then shows and focuses it.</summary>
         public static T GetWindow<T>() where T : EditorWindow
