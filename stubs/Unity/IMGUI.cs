@@ -146,7 +146,7 @@ namespace UnityEngine
         /// <summary>The innermost area: nothing outside it takes a click.</summary>
         internal static Rect? Clip;
 
-        internal static void BeginPass(float width)
+        internal static void BeginPass()
         {
             Groups.Clear();
             Controls.Clear();
@@ -200,6 +200,10 @@ namespace UnityEngine
             var p = Groups.Peek();
             Groups.Push(new Group {Horizontal = horizontal, X = p.CurX, Y = p.CurY, CurX = p.CurX, CurY = p.CurY, MaxX = p.CurX, MaxY = p.CurY, Options = options});
         }
+
+        /// <summary>Shows all of its content: nothing is clipped, so it keeps no height of its own.</summary>
+        internal static void BeginScrollView(GUILayoutOption[] options) =>
+            Begin(false, options.Where(o => o.Kind == "Width").ToArray());
 
         internal static void BeginArea(Rect rect)
         {
@@ -337,7 +341,6 @@ namespace UnityEngine
             protected override void CloseScope() => Layout.End();
         }
 
-        /// <summary>Shows all of its content: nothing is clipped, so it keeps no height of its own.</summary>
         public class ScrollViewScope : GUI.Scope
         {
             public Vector2 scrollPosition { get; }
@@ -345,7 +348,7 @@ namespace UnityEngine
             public ScrollViewScope(Vector2 scrollPosition, params GUILayoutOption[] options)
             {
                 this.scrollPosition = scrollPosition;
-                Layout.Begin(false, options.Where(o => o.Kind == "Width").ToArray());
+                Layout.BeginScrollView(options);
             }
 
             protected override void CloseScope() => Layout.End();

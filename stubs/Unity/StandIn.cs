@@ -97,7 +97,7 @@ namespace UnityStandIn
             {
                 Event.current = new Event {type = pass, WindowMouse = mouse};
                 GUI.enabled = true;
-                Layout.BeginPass(window.position.width);
+                Layout.BeginPass();
                 try
                 {
                     if (window is SceneView sceneView) sceneView.OnGUI();

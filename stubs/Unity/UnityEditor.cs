@@ -132,19 +132,15 @@ namespace UnityEditor
 
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
         {
-            Layout.Begin(false, options.Where(o => o.Kind == "Width").ToArray());
+            Layout.BeginScrollView(options);
             return scrollPosition;
         }
 
         public static void EndScrollView() => Layout.End();
         public static void PrefixLabel(string label) => GUILayout.Label(label);
 
-        public static string TextArea(string text, params GUILayoutOption[] options)
-        {
-            text = UnityStandIn.Editor.TakeTypedText() ?? text;
-            GUILayout.Draw("field", new GUIContent(text ?? ""), null, options);
-            return text;
-        }
+        public static string TextArea(string text, params GUILayoutOption[] options) =>
+            GUILayout.TextField(text, int.MaxValue, options);
 
         public class HorizontalScope : GUILayout.HorizontalScope
         {
