@@ -3,6 +3,7 @@ using Zalvenia.Teltatix.Data;
 using Zalvenia.Teltatix.Manager;
 using Zalvenia.Teltatix.Tea;
 using UnityEditor;
+using UnityEngine;
 
 namespace Zalvenia.Teltatix.Tasks
 {
@@ -33,6 +34,7 @@ namespace Zalvenia.Teltatix.Tasks
 
     private IEnumerator RunImpl()
     {
+      yield return new WaitForSeconds(0.1f);
       yield return SyroTia.PluginManager.Uninstall(_plugin.Name);
 
       if (_context.IsRoot)

@@ -122,7 +122,13 @@ namespace UnityStandIn
             var item = Menu?.Items.Find(i => i.Label == label && i.Func != null);
             if (item?.Func == null) return false;
             Menu = null;
-            item.Value.Func();
+            try
+            {
+                item.Value.Func();
+            }
+            catch (ExitGUIException)
+            {
+            }
             return true;
         }
     }
