@@ -275,9 +275,9 @@ namespace Zalvenia.Teltatix {
 
                 _current = SyroTia.PluginManager.FindPlugin(_selection.PluginName);
 
-                // An unknown or removed name falls back to the first plugin. An empty Plugins list
-                // throws here.
-                if (_current == null) {
+                // An unknown or removed name falls back to the first plugin. With an empty Plugins
+                // list nothing is selected.
+                if (_current == null && SyroTia.PluginManager.Plugins.Count > 0) {
                     _current = SyroTia.PluginManager.Plugins[0];
                     _selection.PluginName = _current.Name;
                     _selection.PluginVersion = null;
@@ -288,9 +288,7 @@ namespace Zalvenia.Teltatix {
 
         private void CheckUIStatus(PluginRenderContext context, ZalveniaPluginData plugin) {
             bool isSelectedPlugin = _selection.PluginName == plugin.Name;
-            // context.Selected is read before the cell is drawn, so its value here comes from the
-            // previous cell's draw.
-            context.SelectedVersion = context.Selected ? _selection.PluginVersion : null;
+            context.SelectedVersion = isSelectedPlugin ? _selection.PluginVersion : null;
             if (isSelectedPlugin) {
                 if (string.IsNullOrEmpty(_selection.PluginVersion)) {
                     // With no version focused, the fold flag decides between folded and unfolded.

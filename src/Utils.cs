@@ -412,11 +412,11 @@ namespace Zalvenia.Teltatix
 
         /// <summary>
         /// The Revision becomes the prerelease label and the metadata is empty. An unset Revision
-        /// is -1, which becomes the label "-1".
+        /// (-1) gives a release with no label.
         /// </summary>
         static int Compare(SemVersion sem, Version ver)
         {
-            var semVersion = new SemVersion(ver.Major, ver.Minor, ver.Build, new[] {ver.Revision + ""}, new string[0]);
+            var semVersion = new SemVersion(ver.Major, ver.Minor, ver.Build, ver.Revision < 0 ? new string[0] : new[] {ver.Revision + ""}, new string[0]);
             return sem.CompareSortOrderTo(semVersion);
         }
 

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 using Zalvenia.Teltatix;
@@ -125,6 +126,30 @@ namespace Tests
             var shown = World.Show();
             Assert.Contains(shown, c => c.Text == "Dropped Kit");
             Assert.DoesNotContain(shown, c => c.Text == "Beta Tool");
+
+            // Before the first load the list is empty, and the window still draws.
+            var all = plugins.ToList();
+            plugins.Clear();
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            World.Show();
+            Console.SetOut(console);
+            plugins.AddRange(all);
+            Assert.DoesNotContain("Exception", output.ToString());
+        }
+
+        [Fact]
+        public void LogosReplaceTheCachedIcon()
+        {
+            var cached = "Library/QuameRel-TELTATIX/Icon/" + CoreLib + "_icon.jpg";
+            File.WriteAllBytes(cached, new byte[4096]);
+            var icons = new IconManager();
+            var updated = false;
+            icons.OnIconUpdate += () => updated = true;
+            icons.LoadIcon(CoreLib, World.Plugin(CoreLib).Remote.logo);
+            World.Until(() => updated);
+            Assert.Equal(Http.GetByteArrayAsync(World.Plugin(CoreLib).Remote.logo).Result, File.ReadAllBytes(cached));
         }
 
         [Fact]
@@ -190,6 +215,11 @@ namespace Tests
             Assert.Contains("com.quamerel.scenekit", PluginPrefs.InstallData.newInstall);
             World.Reload();
             Assert.False(World.Plugin(CoreLib).Removable);
+
+            World.Answers.Enqueue("确定");
+            Assert.False(SyroTia.PluginManager.InstallDependencies(TaskContext.Create(InstallType.Install),
+                new List<Dependency> {new Dependency {name = "com.test.none", version = "1.0.0"}}));
+            Assert.Empty(World.Answers);
         }
 
         [Fact]
@@ -232,6 +262,15 @@ namespace Tests
         [Fact]
         public void QueuedInstallRunsOnTheNextStart()
         {
+            PluginPrefs.AddNewInstall("com.test.first");
+            Editor.Tick();
+            Thread.Sleep(300);
+            PluginPrefs.AddNewInstall("com.test.second");
+            World.Run(0.3);
+            Assert.Contains("com.test.second", File.ReadAllText("Library/QuameRel-TELTATIX/install.json"));
+            PluginPrefs.RemoveNewInstall("com.test.first");
+            PluginPrefs.RemoveNewInstall("com.test.second");
+
             var zip = Path.GetFullPath("Library/audiotools.zip");
             File.WriteAllBytes(zip, Http.GetByteArrayAsync(World.ServerUrl + "/zip/com.quamerel.audiotools/1.0.0").Result);
             SyroTia.PluginManager.SaveInstallAfterRestartTask("com.quamerel.audiotools", zip);
@@ -327,6 +366,20 @@ namespace Tests
             Assert.Equal(("com.quamerel.corelib", "preview", "2.0.0-preview", "for the team build"),
                 ((string) request["tool"], (string) request["tag"], (string) request["version"], (string) request["reason"]));
             Assert.Equal(Application.identifier, (string) request["projectId"]);
+
+            var server = PluginPrefs.InstallData.serverUrl;
+            PluginPrefs.InstallData.serverUrl = World.ServerUrl + "/missing";
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            SyroTia.AuthService.ApplyPermission(preview);
+            World.Answers.Enqueue("Ok");
+            World.Click("Ok", Editor.Windows.OfType<InputDialog>().Single());
+            World.Until(() => World.Answers.Count == 0);
+            Console.SetOut(console);
+            PluginPrefs.InstallData.serverUrl = server;
+            Assert.Contains("请求失败", output.ToString());
+            Assert.DoesNotContain("请求成功", output.ToString());
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace Tests
             Assert.True(Utils.CompareVersion("2.0.0-preview", "2.0.0-alpha") > 0);
             Assert.True(Utils.CompareVersion("1.4.0", "2.0.0-preview") < 0);
             Assert.True(Utils.CompareVersion("2.0.0-preview", "1.4.0") > 0);
+            Assert.True(Utils.CompareVersion("2.0.0-preview", "2.0.0") < 0);
             Assert.Equal(0, Utils.CompareVersion("not a version", "1.0.0"));
         }
 
@@ -175,6 +176,7 @@ namespace Tests
             Assert.Equal("http://h:80/api/tool_list?token=new&x=1",
                 modify.Invoke(null, new object[] {"http://h/api/tool_list?token=old&x=1", "token", "new"}));
             Assert.Equal("http://h:8080/tool_list?token=t", modify.Invoke(null, new object[] {"http://h:8080/tool_list#f", "token", "t"}));
+            Assert.Equal("http://h:80/a?flag&token=t", modify.Invoke(null, new object[] {"http://h/a?flag", "token", "t"}));
         }
 
         private static object Invoke(object target, string method, params object[] args) =>

@@ -50,7 +50,7 @@ namespace Zalvenia.Teltatix.Data
 
         public override string ToString()
         {
-            return $"{name}@{{{string.Join<ZalveniaPluginVersion>(",", versions)}}}";
+            return $"{name}@{{{string.Join<ZalveniaPluginVersion>(",", versions ?? new ZalveniaPluginVersion[0])}}}";
         }
 
         /// <summary>

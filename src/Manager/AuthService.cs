@@ -311,6 +311,11 @@ namespace Zalvenia.Teltatix.Manager
 			
 				var req = SyroTia.RequestManager.Post(url, JsonMapper.ToJson(data));
 				yield return req.Wait();
+				if (req.IsError)
+				{
+					EditorUtility.DisplayDialog("TELTATIX", $"请求失败: {req.Error}", "Ok");
+					yield break;
+				}
 				EditorUtility.DisplayDialog("TELTATIX", "请求成功，请等待管理员审核", "Ok");
 				SyroTia.Reload();
 		}
@@ -331,7 +336,7 @@ namespace Zalvenia.Teltatix.Manager
 			{
 				var req = SyroTia.RequestManager.Get(url);
 				yield return req.Wait();
-				EditorUtility.DisplayDialog("TELTATIX", "请求成功，请等待管理员审核", "Ok");
+				EditorUtility.DisplayDialog("TELTATIX", req.IsError ? $"请求失败: {req.Error}" : "请求成功，请等待管理员审核", "Ok");
 			}
 			else
 			{

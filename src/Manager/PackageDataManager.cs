@@ -55,11 +55,12 @@ namespace Zalvenia.Teltatix.Manager
 	            if (reload || _request == null)
 	            {
 		            _handler.Status = LoadStatus.Loading;
-	                _request = SyroTia.RequestManager.Get(PackageUrl);
-	                // The callback reads _request, so after a reload an older request finishing
-	                // late reads the newer request object.
+	                var request = _request = SyroTia.RequestManager.Get(PackageUrl);
+	                // The callback reads _request, so an older request that finishes after a reload
+	                // is ignored.
 	                _request.OnComplete += () =>
 	                {
+	                    if (request != _request) return;
 	                    try
 	                    {
 		                    if (_request.IsError)

@@ -251,9 +251,10 @@ namespace Zalvenia.Teltatix.Manager
             if (errors.Count != 0)
             {
                 // When the package is already installed, dependency failures are reported only
-                // through the return value and no dialog is shown.
-                var mainPlugin = FindPlugin(packageData.name);
-                if (mainPlugin.HasLocal)
+                // through the return value and no dialog is shown. Without package data the
+                // dialog is shown.
+                var mainPlugin = packageData == null ? null : FindPlugin(packageData.name);
+                if (mainPlugin != null && mainPlugin.HasLocal)
                 {
                     return false;
                 }

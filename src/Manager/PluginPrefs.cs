@@ -105,6 +105,7 @@ namespace Zalvenia.Teltatix.Manager
                 var file = new FileInfo(filePath);
                 var json = JsonMapper.ToJson(_installData);
                 File.WriteAllText(file.FullName, json);
+                _savedJson = json;
             }
             catch (Exception e)
             {
@@ -118,6 +119,7 @@ namespace Zalvenia.Teltatix.Manager
         }
 
         private static bool _ignoreFileEvent;
+        private static string _savedJson;
         private static void Watch()
         {
             if (_fileWatcher != null) return;
@@ -138,6 +140,9 @@ namespace Zalvenia.Teltatix.Manager
             // thread.
             SyroTia.UnityThreadRunner.Run(() =>
             {
+                // The event for this process's own write can arrive after the flag is reset, so a
+                // file that still holds the last saved text keeps the cache and its pending changes.
+                if (File.Exists(e.FullPath) && File.ReadAllText(e.FullPath) == _savedJson) return;
                 _installData = null;
             });
         }

@@ -154,16 +154,16 @@ namespace Zalvenia.Teltatix.Manager
                 foreach (var queryParam in queryParams)
                 {
                     int idx = queryParam.IndexOf("=", StringComparison.Ordinal);
-                    // A parameter with no '=' gives an index of -1, and Substring then throws.
-                    string key = queryParam.Substring(0, idx);
-                    string val = queryParam.Substring(idx + 1);
+                    // A parameter with no '=' is kept as a bare name.
+                    string key = idx < 0 ? queryParam : queryParam.Substring(0, idx);
+                    string val = idx < 0 ? null : queryParam.Substring(idx + 1);
                     dict[key] = val;
                 }
             }
 
             dict[name] = value;
             var queryStr = dict
-                .Select(x => string.Format("{0}={1}", x.Key, x.Value));
+                .Select(x => x.Value == null ? x.Key : string.Format("{0}={1}", x.Key, x.Value));
             query = string.Join("&", queryStr.ToArray());
             // The port is always written out and any fragment is dropped.
             url = string.Format("{0}://{1}:{2}{3}?{4}", uri.Scheme, uri.Host, uri.Port, uri.LocalPath, query);

@@ -313,8 +313,8 @@ namespace Zalvenia.Teltatix.Notice
         }
 
         /// <summary>
-        /// Calling this again while a notice is shown adds Update and the scene handler a second
-        /// time, because nothing is removed first. The constructor also adds Update once.
+        /// Calling this again while a notice is shown adds the scene handler a second time, because
+        /// it is not removed first. Update, which the constructor also adds, is added once.
         /// </summary>
         public void NoticeShow(WsToolNotice notice,Action<WsToolNotice> onClose)
         {
@@ -326,6 +326,7 @@ namespace Zalvenia.Teltatix.Notice
                 Utils.SplitContent(notice.content, _textAndUrls);
             }
             
+            EditorApplication.update -= this.Update;
             EditorApplication.update += this.Update;
 
             _sceneScrollPosX = 0;

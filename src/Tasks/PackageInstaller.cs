@@ -144,7 +144,7 @@ namespace Zalvenia.Teltatix.Tasks
     private void Unzip(DirectoryInfo targetDir)
     {
       _logger.Info(String.Format("unzip ({0}) to ({1})", _zipPath, targetDir.FullName));
-      var zipFile = new ZipFile(_zipPath);
+      using var zipFile = new ZipFile(_zipPath);
       foreach (ZipEntry e in zipFile)
       {
         var path = Path.GetFullPath(Path.Combine(targetDir.FullName, e.Name));

@@ -131,10 +131,12 @@ namespace Zalvenia.Teltatix.Util
       if (ti.ElementIndex == -1)
         return false;
       ElementInfo info = _elements[ti.ElementIndex];
-      _readStack.Push(info);
       Boolean result = info.Kind == element;
       if (result)
+      {
+        _readStack.Push(info);
         Read();
+      }
       ei = info;
       return result;
     }

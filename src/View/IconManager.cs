@@ -58,9 +58,7 @@ namespace Zalvenia.Teltatix.View
                 }
 
                 var bytes = uwr.downloadHandler.data;
-                // OpenOrCreate does not truncate, so a shorter new file leaves trailing bytes from
-                // the old one.
-                using (var fs = new FileStream(savePath, FileMode.OpenOrCreate))
+                using (var fs = new FileStream(savePath, FileMode.Create))
                 {
                     fs.Write(bytes, 0, bytes.Length);
                     fs.Close();
