@@ -45,6 +45,24 @@ namespace Tests
         private static int LicenceEvents() => World.Shell.Events.Count(e => e.Name == CoreEvents.OnLicenseUpdate);
         private static List<Control> Scene() => World.Show(Editor.SceneView);
 
+        /// <summary>What the stand-ins print while the action runs.</summary>
+        private static string Output(Action run)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            return output.ToString();
+        }
+
         private static void Uninstall(string name)
         {
             if (!World.Plugin(name)?.HasLocal ?? true) return;
@@ -97,12 +115,8 @@ namespace Tests
         {
             World.WritePackage("Assets/QuameRel/com.test.ping", "{\"name\":\"com.test.ping\",\"version\":\"1.0.0\",\"teltatix\":{}}");
             World.Reload();
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            typeof(TeaManager).GetMethod("SendPing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(TeaManager.Instance, null);
-            Console.SetOut(console);
-            var pinged = Regex.Match(output.ToString(), "teltatix_ping {\"plugins\":\"([^\"]*)\"").Groups[1].Value.Split(',');
+            var output = Output(() => typeof(TeaManager).GetMethod("SendPing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(TeaManager.Instance, null));
+            var pinged = Regex.Match(output, "teltatix_ping {\"plugins\":\"([^\"]*)\"").Groups[1].Value.Split(',');
             var installed = SyroTia.PluginManager.Plugins.Where(p => p.HasLocal && p.Name != SyroTia.PACKAGE_NAME).Select(p => p.Name);
             Assert.Equal(installed.OrderBy(n => n), pinged.OrderBy(n => n));
             Assert.Contains("com.test.ping", pinged);
@@ -130,13 +144,9 @@ namespace Tests
             // Before the first load the list is empty, and the window still draws.
             var all = plugins.ToList();
             plugins.Clear();
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            World.Show();
-            Console.SetOut(console);
+            var output = Output(() => World.Show());
             plugins.AddRange(all);
-            Assert.DoesNotContain("Exception", output.ToString());
+            Assert.DoesNotContain("Exception", output);
         }
 
         [Fact]
@@ -369,17 +379,16 @@ namespace Tests
 
             var server = PluginPrefs.InstallData.serverUrl;
             PluginPrefs.InstallData.serverUrl = World.ServerUrl + "/missing";
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            SyroTia.AuthService.ApplyPermission(preview);
-            World.Answers.Enqueue("Ok");
-            World.Click("Ok", Editor.Windows.OfType<InputDialog>().Single());
-            World.Until(() => World.Answers.Count == 0);
-            Console.SetOut(console);
+            var output = Output(() =>
+            {
+                SyroTia.AuthService.ApplyPermission(preview);
+                World.Answers.Enqueue("Ok");
+                World.Click("Ok", Editor.Windows.OfType<InputDialog>().Single());
+                World.Until(() => World.Answers.Count == 0);
+            });
             PluginPrefs.InstallData.serverUrl = server;
-            Assert.Contains("请求失败", output.ToString());
-            Assert.DoesNotContain("请求成功", output.ToString());
+            Assert.Contains("请求失败", output);
+            Assert.DoesNotContain("请求成功", output);
         }
 
         [Fact]
