@@ -35,10 +35,10 @@ namespace Zalvenia.Teltatix {
                 };
             }
             else if (key == CoreMethodKeys.GetLicenseChannel) {
-                var authService = ShellManager.Get<LicenseManager>();
+                var licenseManager = ShellManager.Get<LicenseManager>();
                 return new CoreOpResult() {
                     State = CoreOpState.Success,
-                    Data = authService.ChannelName,
+                    Data = licenseManager.ChannelName,
                 };
             }
             

@@ -4,13 +4,12 @@ using UnityEngine;
 namespace Zalvenia.Teltatix {
     static class Styles {
         /// <summary>
-        /// The SkinnedColor constructor takes the light-skin colour first. The local names are
-        /// swapped, but each colour reaches the right skin.
+        /// The SkinnedColor constructor takes the light-skin colour first.
         /// </summary>
         public static SkinnedColor CreateSkinnedColor(int proColor, int perColor, float proA = 1, float perA = 1) {
-            var proWindow = perColor.NumberToColor(perA);
-            var perWindow = proColor.NumberToColor(proA);
-            return new SkinnedColor(proWindow, perWindow);
+            var perWindow = perColor.NumberToColor(perA);
+            var proWindow = proColor.NumberToColor(proA);
+            return new SkinnedColor(perWindow, proWindow);
         }
 
         public static class Common {

@@ -13,7 +13,7 @@ namespace Zalvenia.Teltatix.Notice
         private bool _isSceneNotice;
 
         private bool _isDrag;
-        private DateTime _dt;
+        private DateTime _lastRollTime;
         private WsToolNotice _notice;
         private readonly NoticeType _noticeType;
         private readonly List<TextAndUrl> _textAndUrls;
@@ -230,9 +230,9 @@ namespace Zalvenia.Teltatix.Notice
         {
             if (!_isSceneNotice)
                 return;
-            if ((DateTime.Now - _dt).TotalSeconds < 0.03f)
+            if ((DateTime.Now - _lastRollTime).TotalSeconds < 0.03f)
                 return;
-            _dt = DateTime.Now;
+            _lastRollTime = DateTime.Now;
 
             if (_isMouseOver)
                 return;

@@ -46,9 +46,8 @@ namespace Zalvenia.Teltatix.Unity
         try
         {
           Type ewType = typeof(EditorWindow);
-          var mi = ewType.GetProperty("docked", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-          var value = (bool)mi.GetValue(Target, new object[] { });
-          return value;
+          var pi = ewType.GetProperty("docked", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+          return (bool)pi.GetValue(Target, new object[] { });
         }
         catch (Exception e)
         {

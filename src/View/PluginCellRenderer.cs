@@ -219,9 +219,9 @@ namespace Zalvenia.Teltatix.View
                     else if (version.version != plugin.LocalVersion)
                     {
                         // Greater than zero means upgrade; otherwise the menu offers a rollback.
-                        var rollbackMode = Utils.CompareVersion(version.version, plugin.LocalVersion) > 0; //upgrade
+                        var isUpgrade = Utils.CompareVersion(version.version, plugin.LocalVersion) > 0;
                         AddMenuItem(menu, version,
-                            rollbackMode ? $"Upgrade to {version.version}" : $"Rollback to {version.version}",
+                            isUpgrade ? $"Upgrade to {version.version}" : $"Rollback to {version.version}",
                             version.Available,
                             () => plugin.Download(version.version, TaskContext.Create(InstallType.Update)));
                     }

@@ -115,8 +115,7 @@ namespace Zalvenia.Teltatix.View
 
         private void DrawShowMore(ZalveniaPluginData pluginData, ZalveniaPluginVersionGroup versionGroup)
         {
-            var selectedStyle = Styles.MainWindow.PluginCellVersionNormal;
-            using (new GUILayout.HorizontalScope(selectedStyle, GUILayout.Height(PluginCellVersionHeight)))
+            using (new GUILayout.HorizontalScope(Styles.MainWindow.PluginCellVersionNormal, GUILayout.Height(PluginCellVersionHeight)))
             {
                 GUILayout.FlexibleSpace();
                 using (new EditorGUI.DisabledScope(versionGroup.IsLoading))
