@@ -100,8 +100,8 @@ namespace Zalvenia.Teltatix {
                 return null;
             }
 
-            if (_pluginCellRenderers.TryGetValue(pluginData.Name, out var find)) {
-                return find;
+            if (_pluginCellRenderers.TryGetValue(pluginData.Name, out var cached)) {
+                return cached;
             }
 
             var cellRenderer = new PluginCellRenderer(this);

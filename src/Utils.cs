@@ -126,9 +126,9 @@ namespace Zalvenia.Teltatix
             }
 
             var assetData = ResourceData.GetRes(fileName);
-            byte[] array2 = System.Convert.FromBase64String(assetData);
+            byte[] bytes = System.Convert.FromBase64String(assetData);
             Texture2D tex2D = new Texture2D(32, 32) {name = fileName};
-            tex2D.LoadImage(array2);
+            tex2D.LoadImage(bytes);
             Textures.Add(fileName, tex2D);
             return tex2D;
         }
@@ -270,7 +270,7 @@ namespace Zalvenia.Teltatix
             return new Color(r / 255f, g / 255f, b / 255f, a);
         }
 
-        public static void DrawBorder(Rect rect, EditorWindow that)
+        public static void DrawBorder(Rect rect, EditorWindow window)
         {
             var borderColor = Styles.CreateSkinnedColor(0xE0EAD9, 0x666666, 1f, 1f);
             var isMouseEnter = rect.Contains(Event.current.mousePosition);
@@ -286,7 +286,7 @@ namespace Zalvenia.Teltatix
                 EditorGUI.DrawRect(new Rect(rect.xMax, rect.yMin - 1.5f, 1.5f, rect.height + 3.0f), borderColor);
 // 下
                 EditorGUI.DrawRect(new Rect(rect.xMin - 1.5f, rect.yMax, rect.width + 2.25f, 1.5f), borderColor);
-                that.Repaint();
+                window.Repaint();
             }
         }
 

@@ -112,7 +112,7 @@ namespace Tests
         {
             log.Add("start");
             yield return Nested(log);
-            yield return Promise.Util(gate);
+            yield return Promise.Until(gate);
             log.Add("gate");
             yield return new WaitForSeconds(0.05f);
             log.Add("waited");

@@ -249,30 +249,30 @@ namespace Zalvenia.Teltatix.Data
                 // The format is "name:from~to|from~to;name2:...". For example, "A:2019.3~*" maps A
                 // to one range, [2019.3 - *].
                 var tokens = tools.Split(';');
-                var arr = new List<CompatVersionRange>();
+                var ranges = new List<CompatVersionRange>();
                 foreach (var token in tokens)
                 {
-                    arr.Clear();
+                    ranges.Clear();
                     // The last ':' splits the name from its ranges. A token with no ':', or with
                     // nothing after it, is skipped.
-                    var kridx = token.LastIndexOf(':');
-                    if (kridx == -1 || kridx == token.Length - 1) continue;
-                    var name = token.Substring(0, kridx).Trim();
-                    var versions = token.Substring(kridx + 1).Split('|');
-                    foreach (var version in versions)
+                    var colonIdx = token.LastIndexOf(':');
+                    if (colonIdx == -1 || colonIdx == token.Length - 1) continue;
+                    var name = token.Substring(0, colonIdx).Trim();
+                    var rangeTexts = token.Substring(colonIdx + 1).Split('|');
+                    foreach (var rangeText in rangeTexts)
                     {
-                        var tokenIdx = version.IndexOf('~');
+                        var tildeIdx = rangeText.IndexOf('~');
                         // A range with no '~', or an empty upper bound, is skipped. An empty lower
                         // bound parses as 0.0.
-                        if (tokenIdx == -1 || tokenIdx == version.Length - 1) continue;
-                        var from = version.Substring(0, tokenIdx);
-                        var to = version.Substring(tokenIdx + 1);
+                        if (tildeIdx == -1 || tildeIdx == rangeText.Length - 1) continue;
+                        var from = rangeText.Substring(0, tildeIdx);
+                        var to = rangeText.Substring(tildeIdx + 1);
                         var range = new CompatVersionRange(from, to);
-                        arr.Add(range);
+                        ranges.Add(range);
                     }
 
                     // Add throws if the same tool name appears twice.
-                    _parsedTools.Add(name, arr.ToArray());
+                    _parsedTools.Add(name, ranges.ToArray());
                 }
 
                 return _parsedTools;

@@ -154,12 +154,12 @@ namespace Zalvenia.Teltatix.Manager
             });
         }
 
-        private void CheckDependencies(List<ZalveniaPluginLocal> pd)
+        private void CheckDependencies(List<ZalveniaPluginLocal> localPlugins)
         {
             ITaskContext context = TaskContext.Create(InstallType.Install);
-            foreach (var v in pd)
+            foreach (var pluginLocal in localPlugins)
             {
-                var packageData = v.PackageData;
+                var packageData = pluginLocal.PackageData;
                 InstallDependencies(context, packageData.Dependencies, packageData, packageData.UpmDependencies);
             }
         }
@@ -492,7 +492,7 @@ namespace Zalvenia.Teltatix.Manager
 
         private List<ZalveniaPluginLocal> LoadLocalPlugins()
         {
-            var pds = new List<ZalveniaPluginLocal>();
+            var localPlugins = new List<ZalveniaPluginLocal>();
             IPackageFileSearcher[] searchers = new IPackageFileSearcher[]
             {
                 new AssetsBasedSearcher(),
@@ -501,11 +501,11 @@ namespace Zalvenia.Teltatix.Manager
 
             foreach (var searcher in searchers)
             {
-                searcher.Search(pds);
+                searcher.Search(localPlugins);
             }
 
 
-            return pds;
+            return localPlugins;
         }
 
         public string GetDirectory(DirectoryType type)

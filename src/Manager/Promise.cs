@@ -68,7 +68,7 @@ namespace Zalvenia.Teltatix.Manager {
         /// <summary>
         /// Done once the condition holds, checked once a tick.
         /// </summary>
-        public static IPromise Util(Func<bool> condition) {
+        public static IPromise Until(Func<bool> condition) {
             return Wrap(WaitUntil(condition));
         }
 

@@ -111,7 +111,7 @@ namespace Zalvenia.Teltatix.Manager
         /// </summary>
         public IPromise Wait()
         {
-            return Promise.Util(() => IsDone);
+            return Promise.Until(() => IsDone);
         }
 
         public void Dispose()

@@ -111,12 +111,12 @@ namespace Zalvenia.Teltatix.Manager
 
         public IPromise<Request> PostWithToken(string url, string body)
         {
-            return Promise.Wrap<Request>(sv => PostWithTokenImplStep1(url, body, sv));
+            return Promise.Wrap<Request>(sv => PostWithTokenImpl(url, body, sv));
         }
 
-        private IEnumerator PostWithTokenImplStep1(string url, string body, IValueSetter<Request> sv)
+        private IEnumerator PostWithTokenImpl(string url, string body, IValueSetter<Request> sv)
         {
-            yield return PostWithTokenImplStep2(url, body, sv);
+            yield return PostWithCurrentToken(url, body, sv);
             // If the token was rejected, a new token is requested and the post is sent once more.
             // If no new token is obtained, the first failed request stays as the result.
             Request req = sv.Value;
@@ -126,11 +126,11 @@ namespace Zalvenia.Teltatix.Manager
                 yield return newTokenReq;
                 string newToken = newTokenReq.Value;
                 if (string.IsNullOrEmpty(newToken)) yield break;
-                yield return PostWithTokenImplStep2(url, body, sv);
+                yield return PostWithCurrentToken(url, body, sv);
             }
 
         }
-        private IEnumerator PostWithTokenImplStep2(string url, string body, IValueSetter<Request> sv)
+        private IEnumerator PostWithCurrentToken(string url, string body, IValueSetter<Request> sv)
         {
             // The token is read again on every call, so the retry uses the token issued by
             // GetNewToken.

@@ -22,15 +22,15 @@ namespace Zalvenia.Teltatix.Manager
         /// Never throws. Any failure is logged with the tool name and the event, and the result is
         /// false.
         /// </summary>
-        public static bool Run(string tool, ScriptEvent se)
+        public static bool Run(string tool, ScriptEvent scriptEvent)
         {
             try
             {
-                return RunImpl(tool, se);
+                return RunImpl(tool, scriptEvent);
             }
             catch (Exception e)
             {
-                var newException = new Exception($"[{tool}] Run script {se} fail! Reason: {e.Message}", e);
+                var newException = new Exception($"[{tool}] Run script {scriptEvent} fail! Reason: {e.Message}", e);
                 Debug.LogException(newException);
             }
 
@@ -41,18 +41,18 @@ namespace Zalvenia.Teltatix.Manager
         /// The script string has the form "Full.Type.Name.Method". For "A.B.Setup", the type is
         /// "A.B" and the method is "Setup".
         /// </summary>
-        private static bool RunImpl(string tool, ScriptEvent se)
+        private static bool RunImpl(string tool, ScriptEvent scriptEvent)
         {
             var pluginData = SyroTia.PluginManager.FindPlugin(tool);
             if (pluginData == null || pluginData.LocalPackageData == null) return false;
-            var str = GetScript(se, pluginData.LocalPackageData);
-            if (str == null) return false;
+            var script = GetScript(scriptEvent, pluginData.LocalPackageData);
+            if (script == null) return false;
             // A script that is missing or only whitespace is a no-op and returns false, not an
             // error.
-            if (string.IsNullOrEmpty(str.Trim())) return false;
+            if (string.IsNullOrEmpty(script.Trim())) return false;
 
-            var parts = str.Split('.'); //As no namespace, the last part is method name.
-            if (parts.Length < 2) throw new InvalidOperationException($"Invalid script data: \"{str}\" !");
+            var parts = script.Split('.'); //As no namespace, the last part is method name.
+            if (parts.Length < 2) throw new InvalidOperationException($"Invalid script data: \"{script}\" !");
 
             var typeName = string.Join(".", parts, 0, parts.Length - 1);
             var methodName = parts[parts.Length - 1];
@@ -66,10 +66,10 @@ namespace Zalvenia.Teltatix.Manager
             return true;
         }
 
-        private static string GetScript(ScriptEvent se, ZalveniaPluginPackageData data)
+        private static string GetScript(ScriptEvent scriptEvent, ZalveniaPluginPackageData data)
         {
             if (data == null || data.scripts == null) return null;
-            switch (se)
+            switch (scriptEvent)
             {
                 case ScriptEvent.PostInstall:
                     return data.scripts.postinstall;
@@ -87,11 +87,11 @@ namespace Zalvenia.Teltatix.Manager
         /// </summary>
         public static void RunAllPostInstall()
         {
-            string[] arr = PluginPrefs.InstallData.newInstall.ToArray();
-            foreach (var s in arr)
+            string[] names = PluginPrefs.InstallData.newInstall.ToArray();
+            foreach (var name in names)
             {
-                PluginPrefs.RemoveNewInstall(s);
-                Run(s, ScriptEvent.PostInstall);
+                PluginPrefs.RemoveNewInstall(name);
+                Run(name, ScriptEvent.PostInstall);
             }
         }
     }

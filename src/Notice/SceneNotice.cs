@@ -28,11 +28,11 @@ namespace Zalvenia.Teltatix.Notice
         /// Width scales with the scene view relative to screen width, never below 0.3. Example: a
         /// 1920 screen with a 960 wide view gives scale 0.5 and width 1920*0.45*0.5 = 432.
         /// </summary>
-        private static float SceneNoticeWidth(EditorWindow temp = null)
+        private static float SceneNoticeWidth(EditorWindow sceneView = null)
         {
             var resolutionX = Screen.currentResolution.width;
             float scale = 0.3f;
-            if(temp != null) scale = Math.Max(0.3f, temp.position.width / resolutionX);
+            if(sceneView != null) scale = Math.Max(0.3f, sceneView.position.width / resolutionX);
             // Above 1920 the width uses a base of 864 times 1.3, so it no longer grows with the
             // resolution.
             if (resolutionX > 1920) return 864 * scale * 1.3f;
@@ -114,12 +114,12 @@ namespace Zalvenia.Teltatix.Notice
             }
         }
 
-        public void SceneNoticeOnGUI(SceneView temp)
+        public void SceneNoticeOnGUI(SceneView sceneView)
         {
-            using (new GUILayout.AreaScope(new Rect(SceneNoticeX, SceneNoticeY, SceneNoticeWidth(temp), SceneNoticeHeight)))
+            using (new GUILayout.AreaScope(new Rect(SceneNoticeX, SceneNoticeY, SceneNoticeWidth(sceneView), SceneNoticeHeight)))
             {
-                EditorGUI.DrawRect(new Rect(0f, 0f, SceneNoticeWidth(temp), SceneNoticeHeight), Styles.Notice.BorderTransparencyColor);
-                EditorGUI.DrawRect(new Rect(BorderInterval, BorderInterval, SceneNoticeWidth(temp) - 2 * BorderInterval, SceneNoticeHeight - 2 * BorderInterval), Styles.Notice.SceneNoticeBackgroundColor);
+                EditorGUI.DrawRect(new Rect(0f, 0f, SceneNoticeWidth(sceneView), SceneNoticeHeight), Styles.Notice.BorderTransparencyColor);
+                EditorGUI.DrawRect(new Rect(BorderInterval, BorderInterval, SceneNoticeWidth(sceneView) - 2 * BorderInterval, SceneNoticeHeight - 2 * BorderInterval), Styles.Notice.SceneNoticeBackgroundColor);
 
                 using (new GUILayout.HorizontalScope())
                 {
@@ -135,15 +135,15 @@ namespace Zalvenia.Teltatix.Notice
 
                     // Draws a border around the icon column, which is the last layout rect at this
                     // point.
-                    Utils.DrawBorder(GUILayoutUtility.GetLastRect(), temp);
-                    DrawAutoScrollContent(temp);
+                    Utils.DrawBorder(GUILayoutUtility.GetLastRect(), sceneView);
+                    DrawAutoScrollContent(sceneView);
 
                     // Reserves horizontal space for the scroll area. That area is drawn in its own
                     // AreaScope, so the layout does not account for it.
-                    GUILayout.Space(AutoScrollWidth(temp) + BorderInterval);
+                    GUILayout.Space(AutoScrollWidth(sceneView) + BorderInterval);
                     // The two buttons sit at the right edge: the open-tool button first, then
                     // close, each 15 wide with 2 spacing.
-                    var btnX = SceneNoticeWidth(temp) - 2 * CloseButtonWidth - 2 * BorderInterval;
+                    var btnX = SceneNoticeWidth(sceneView) - 2 * CloseButtonWidth - 2 * BorderInterval;
                     if (GUI.Button(new Rect(btnX, BorderInterval, CloseButtonWidth, CloseButtonWidth), GUIContent.none, Styles.Notice.TapBtnInScene))
                     {
                         SyroTiaWindow.OpenPlugin(_notice.tool_name);
@@ -155,7 +155,7 @@ namespace Zalvenia.Teltatix.Notice
                 }
             }
 
-            CheckMouseIsOver(temp);
+            CheckMouseIsOver(sceneView);
         }
 
         private static float AutoScrollX { get { return 3 * BorderInterval + Styles.Notice.SceneNoticeIcon.fixedWidth; } }
@@ -163,12 +163,12 @@ namespace Zalvenia.Teltatix.Notice
         /// <summary>
         /// SceneNoticeY (10) is used here as horizontal padding between the text and the buttons.
         /// </summary>
-        private static float AutoScrollWidth(SceneView temp) { return SceneNoticeWidth(temp) - SceneNoticeY - 2f * CloseButtonWidth - Styles.Notice.SceneNoticeIcon.fixedWidth; }
+        private static float AutoScrollWidth(SceneView sceneView) { return SceneNoticeWidth(sceneView) - SceneNoticeY - 2f * CloseButtonWidth - Styles.Notice.SceneNoticeIcon.fixedWidth; }
         private static float AutoScrollHeight { get { return SceneNoticeHeight - 2 * BorderInterval; } }
 
-        private void DrawAutoScrollContent(SceneView temp)
+        private void DrawAutoScrollContent(SceneView sceneView)
         {
-            using (new GUILayout.AreaScope(new Rect(AutoScrollX, AutoScrollY, AutoScrollWidth(temp), AutoScrollHeight)))
+            using (new GUILayout.AreaScope(new Rect(AutoScrollX, AutoScrollY, AutoScrollWidth(sceneView), AutoScrollHeight)))
             using (new EditorGUILayout.ScrollViewScope(new Vector2(_sceneScrollPosX, 0), true, false, GUIStyle.none, GUIStyle.none, GUIStyle.none))
             {
                 float x = 0;
@@ -246,12 +246,12 @@ namespace Zalvenia.Teltatix.Notice
         /// <summary>
         /// Hover uses open bounds in scene-view coordinates, so the exact edge counts as outside.
         /// </summary>
-        private void CheckMouseIsOver(SceneView temp)
+        private void CheckMouseIsOver(SceneView sceneView)
         {
             var pos = Event.current.mousePosition;
             var x0 = SceneNoticeX;
             var y0 = SceneNoticeY;
-            var x1 = SceneNoticeX + SceneNoticeWidth(temp);
+            var x1 = SceneNoticeX + SceneNoticeWidth(sceneView);
             var y1 = SceneNoticeY + SceneNoticeHeight;
             if (pos.x > x0 && pos.y > y0 && pos.x < x1 && pos.y < y1)
                 _isMouseOver = true;

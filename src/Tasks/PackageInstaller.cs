@@ -77,15 +77,15 @@ namespace Zalvenia.Teltatix.Tasks
       if (Directory.Exists(targetDirPath)) Directory.Delete(targetDirPath, true);
       var unpackedDir = Directory.CreateDirectory(targetDirPath);
       Unzip(unpackedDir);
-      var pl = ZalveniaPluginLocal.LoadFrom(unpackedDir);
-      if (pl == null || pl.PackageData == null) yield break;
+      var local = ZalveniaPluginLocal.LoadFrom(unpackedDir);
+      if (local == null || local.PackageData == null) yield break;
 
       try
       {
         RemoveLocal();
-        InstallImpl(pl, targetDirPath);
-        Manager.PluginPrefs.AddNewInstall(pl.PackageData.name);
-        vs.Value = pl;
+        InstallImpl(local, targetDirPath);
+        Manager.PluginPrefs.AddNewInstall(local.PackageData.name);
+        vs.Value = local;
         yield break;
       }
       catch (PackageInstallFailException e)

@@ -22,7 +22,7 @@ namespace Zalvenia.Teltatix.View
 
         public void Download(string url)
         {
-            this.StartCoroutine(DownloadImpl1(url));
+            this.StartCoroutine(DownloadImpl(url));
         }
 
         /// <summary>
@@ -30,18 +30,18 @@ namespace Zalvenia.Teltatix.View
         /// same URL can be fetched again later. Clearing _texture afterwards makes the next GetIcon
         /// reload from disk.
         /// </summary>
-        private IEnumerator DownloadImpl1(string url)
+        private IEnumerator DownloadImpl(string url)
         {
             if (_url == url || string.IsNullOrEmpty(url)) yield break;
             _url = url;
             _isDownloading = true;
-            yield return DownloadImpl2(url);
+            yield return DownloadToFile(url);
             _texture = null;
             _isDownloading = false;
             if (OnLoaderUpdate != null) OnLoaderUpdate();
         }
 
-        private IEnumerator DownloadImpl2(string url)
+        private IEnumerator DownloadToFile(string url)
         {
             var savePath = Path.Combine(IconPath, $"{SaveName}_icon.jpg");
             var fi = new FileInfo(savePath);

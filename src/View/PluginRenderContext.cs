@@ -35,7 +35,7 @@ namespace Zalvenia.Teltatix.View
             public Color Color;
         }
 
-        private void DawLine(float y, bool immediately, Color color)
+        private void DrawLine(float y, bool immediately, Color color)
         {
             var rect = new Rect
             {
@@ -65,7 +65,7 @@ namespace Zalvenia.Teltatix.View
         /// </summary>
         private void AppendLine(bool immediately, Color color)
         {
-            DawLine(CellY, immediately, color);
+            DrawLine(CellY, immediately, color);
             CellY += 1;
         }
 
