@@ -114,12 +114,12 @@ namespace Zalvenia.Teltatix {
         }
 
         public static class MainWindow {
-            private static readonly UnityEngine.Color lineActiveColor1 = 0x3E5F96.NumberToColor(1f);
-            private static readonly UnityEngine.Color lineActiveColor2 = 0x2C446D.NumberToColor(1f);
-            private static readonly UnityEngine.Color lineActiveColor1_per = 0x94BCFF.NumberToColor(1f);
-            private static readonly UnityEngine.Color lineActiveColor2_per = 0x5795FF.NumberToColor(1f);
+            private static readonly Color lineActiveColor1 = 0x3E5F96.NumberToColor(1f);
+            private static readonly Color lineActiveColor2 = 0x2C446D.NumberToColor(1f);
+            private static readonly Color lineActiveColor1_per = 0x94BCFF.NumberToColor(1f);
+            private static readonly Color lineActiveColor2_per = 0x5795FF.NumberToColor(1f);
 
-            public static UnityEngine.Color LineNormalColor = 0x202020.NumberToColor(1);
+            public static Color LineNormalColor = 0x202020.NumberToColor(1);
             /// <summary>
             /// Arguments go light-skin colour first, then dark-skin colour.
             /// </summary>
@@ -354,7 +354,7 @@ namespace Zalvenia.Teltatix {
         /// Changes and returns the same style object, so the light-skin callback overwrites the
         /// dark-skin settings in place.
         /// </summary>
-        private static UnityEngine.GUIStyle CreateStyle(UnityEngine.GUIStyle proStyle, ChangePerSkin changePerSkin) {
+        private static GUIStyle CreateStyle(GUIStyle proStyle, ChangePerSkin changePerSkin) {
             if (!EditorGUIUtility.isProSkin) {
                 changePerSkin.Invoke(proStyle);
             }
@@ -379,7 +379,7 @@ namespace Zalvenia.Teltatix {
         /// so all three groups are built together exactly once.
         /// </summary>
         public static void InitStyles() {
-            if (Common.Link == null!) {
+            if (Common.Link == null) {
                 Common.Init();
                 MainWindow.Init();
                 Notice.Init();
@@ -389,7 +389,7 @@ namespace Zalvenia.Teltatix {
         /// <summary>
         /// Builds a 1x1 texture of a single colour, for use as a style background.
         /// </summary>
-        private static UnityEngine.Texture2D MakeTexture(Color c) {
+        private static Texture2D MakeTexture(Color c) {
             Color[] pixels = new Color[1];
 
             for (int i = 0; i < pixels.Length; i++)

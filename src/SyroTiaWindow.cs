@@ -135,7 +135,7 @@ namespace Zalvenia.Teltatix {
             IShellWindowManager windowManager = Core.ShellManager.Get<IShellWindowManager>();
             // Reuses an existing window or creates the main one. Plugin info opens only if that
             // window's drawer is this panel type.
-            IShellWindow window = windowManager.GetWindow((string?)null) ?? windowManager.CreateMain();
+            IShellWindow window = windowManager.GetWindow(null) ?? windowManager.CreateMain();
             if (window.Drawer is SyroTiaWindow teltatixWindow) {
                 window.Window.Show();
                 window.Window.Focus();

@@ -51,8 +51,7 @@ namespace Zalvenia.Teltatix
             {
                 int length = (int) (text.Length * width / size.x) - Ellipsis.Length;
                 if (length <= 0) return text;
-                string result = text.Remove(length) + Ellipsis;
-                return result;
+                return text.Remove(length) + Ellipsis;
             }
             else
             {
@@ -205,8 +204,7 @@ namespace Zalvenia.Teltatix
             {
                 var matched = UrlRegex.Match(mainText, i);
                 var nextMatchIndex = matched.Index + matched.Length;
-                TextAndUrl textAndUrl;
-                textAndUrl = new TextAndUrl();
+                var textAndUrl = new TextAndUrl();
                 if (matched.Success)
                 {
                     if (matched.Index != i)

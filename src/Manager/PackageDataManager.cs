@@ -25,9 +25,8 @@ namespace Zalvenia.Teltatix.Manager
             {
                 // The package URL is fixed when the loader is created. A later version object with
                 // the same version but a different _package reuses the old URL.
-                var l = new RemotePackageDataLoader() {PackageUrl = version._package, Version = version.version};
-                loaders.Add(l);
-                loader = l;
+                loader = new RemotePackageDataLoader() {PackageUrl = version._package, Version = version.version};
+                loaders.Add(loader);
             }
             return loader;
         }

@@ -234,16 +234,14 @@ namespace Zalvenia.Teltatix.Manager
                         break;
                     }
                     case PermissionVisibility.Private:
-                        var err = $"{dependency.name} {dependency.version} 不可见，请联系管理员";
-                        errors.Add(err);
+                        errors.Add($"{dependency.name} {dependency.version} 不可见，请联系管理员");
                         break;
                     case PermissionVisibility.Auth:
                         var pluginVersion = plugin.Remote.FindVersion(dependency.version);
                         // Permission requests are only collected here and run once, if the user
                         // accepts the dialog below.
                         action += () => Utils.ApplyPermission(pluginVersion);
-                        var err2 = $"{dependency.name} {dependency.version} 没有下载权限，请申请权限";
-                        errors.Add(err2);
+                        errors.Add($"{dependency.name} {dependency.version} 没有下载权限，请申请权限");
                         break;
                 }
             }
@@ -610,7 +608,7 @@ namespace Zalvenia.Teltatix.Manager
             return new GetToolsParams
             {
                 tools = tools.ToArray(),
-                pageLimit = 3,
+                pageLimit = ZalveniaPluginInfo.PageLimit,
                 license = SyroTia.LicenseManager.Data,
                 projectId = Application.identifier
             };

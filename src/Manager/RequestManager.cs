@@ -166,8 +166,7 @@ namespace Zalvenia.Teltatix.Manager
                 .Select(x => x.Value == null ? x.Key : string.Format("{0}={1}", x.Key, x.Value));
             query = string.Join("&", queryStr.ToArray());
             // The port is always written out and any fragment is dropped.
-            url = string.Format("{0}://{1}:{2}{3}?{4}", uri.Scheme, uri.Host, uri.Port, uri.LocalPath, query);
-            return url;
+            return string.Format("{0}://{1}:{2}{3}?{4}", uri.Scheme, uri.Host, uri.Port, uri.LocalPath, query);
         }
     }
 }

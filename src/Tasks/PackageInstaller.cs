@@ -166,7 +166,6 @@ namespace Zalvenia.Teltatix.Tasks
           }
         }
       }
-      zipFile.Close();
     }
 
     private static bool IsInsideDirectory(DirectoryInfo dir, String fullPath)

@@ -1,9 +1,6 @@
 using System;
 using System.Reflection;
 using UnityEditor;
-using BindingFlags = System.Reflection.BindingFlags;
-using MethodInfo = System.Reflection.MethodInfo;
-using Type = System.Type;
 using Zalvenia.Teltatix.Log;
 
 namespace Zalvenia.Teltatix.Unity
