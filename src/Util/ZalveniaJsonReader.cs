@@ -298,10 +298,10 @@ namespace Zalvenia.Teltatix.Util
             {
               while (s.HasNext())
               {
-                String obj2 = s.ReadName();
+                String scriptName = s.ReadName();
                 if (reader.IsPrimary())
                 {
-                  Debug.Log("name == " + obj2 + reader.Value);
+                  Debug.Log("name == " + scriptName + reader.Value);
                 }
               }
             }
