@@ -40,12 +40,12 @@ namespace Zalvenia.Teltatix {
 
             // FindAssets does a name search, so it can return any asset whose name contains
             // "package". The file-name filter below narrows these to package.json.
-            string[] paths = AssetDatabase.FindAssets("package", new[] {
+            string[] guids = AssetDatabase.FindAssets("package", new[] {
                 "Assets/Plugins/QuameRel",
                 "Assets/QuameRel",
             });
 
-            foreach (string guid in paths) {
+            foreach (string guid in guids) {
                 string assetPath = AssetDatabase.GUIDToAssetPath(guid);
                 var assetFile = new FileInfo(assetPath);
                 if (assetFile.Name == "package.json" && assetFile.Exists) {

@@ -48,8 +48,7 @@ namespace Zalvenia.Teltatix.Tasks
       base.Update();
       if (_check)
       {
-        var f = _webRequest.downloadProgress;
-        _plugin.Info = string.Format("{0:F2}%", f * 100);
+        _plugin.Info = string.Format("{0:F2}%", _webRequest.downloadProgress * 100);
         if (_webRequest.isDone)
         {
           _check = false;

@@ -104,7 +104,7 @@ namespace Zalvenia.Teltatix.View
 
     internal class IconManager
     {
-        private const string DefaultIconUrl = "logo.png";
+        private const string DefaultIconName = "logo.png";
         private static Texture2D _defaultIcon;
 
         public static Texture2D DefaultIcon
@@ -113,7 +113,7 @@ namespace Zalvenia.Teltatix.View
             {
                 if (!_defaultIcon)
                 {
-                    _defaultIcon = Utils.GetTex(DefaultIconUrl);
+                    _defaultIcon = Utils.GetTex(DefaultIconName);
                 }
 
                 return _defaultIcon;
