@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Object = System.Object;
 using UnityEngine;
-using Zalvenia.LitJson;
+using LitJson;
 
 namespace Zalvenia.Teltatix.Util
 {
