@@ -590,7 +590,11 @@ namespace Zalvenia.Teltatix.Manager
             PluginPrefs.SaveInstallAfterRestartTask(name, zipPath);
         }
 
-        private GetToolsParams GetToolParams()
+        /// <summary>
+        /// The installed plugins and their local versions, as the tool and notice lists ask for
+        /// them.
+        /// </summary>
+        public Notice.WsInstalledTool[] GetInstalledTools()
         {
             List<Notice.WsInstalledTool> tools = new List<Notice.WsInstalledTool>();
             foreach (var plugin in Plugins)
@@ -605,9 +609,14 @@ namespace Zalvenia.Teltatix.Manager
                 }
             }
 
+            return tools.ToArray();
+        }
+
+        private GetToolsParams GetToolParams()
+        {
             return new GetToolsParams
             {
-                tools = tools.ToArray(),
+                tools = GetInstalledTools(),
                 pageLimit = ZalveniaPluginInfo.PageLimit,
                 license = SyroTia.LicenseManager.Data,
                 projectId = Application.identifier

@@ -50,8 +50,7 @@ namespace Zalvenia.Teltatix.Notice
             var info = new WsClientInfo
             {
                 platform = "unity",
-                list = SyroTia.PluginManager.Plugins.Where(p => p.HasLocal)
-                    .Select(p => new WsInstalledTool {name = p.Name, version = p.LocalVersion}).ToArray(),
+                list = SyroTia.PluginManager.GetInstalledTools(),
                 unity = new WsUnityInfo {version = Application.unityVersion, projectId = Application.identifier},
             };
             var req = SyroTia.RequestManager.Post(SyroTia.GetAPI("notice_list"), JsonMapper.ToJson(info));
